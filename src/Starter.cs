@@ -137,6 +137,8 @@ static class Starter {
 
     static void Open(string path) {
         ProcessStartInfo psi = new ProcessStartInfo(path);
+        // Mono's shell start refuses files without the run bit (mono issue 17204), so Unix hands the page to xdg-open.
+        if (Environment.OSVersion.Platform == PlatformID.Unix) psi = new ProcessStartInfo("xdg-open", "\"" + path + "\"");
         // The shell opens the .html file with the default browser.
         psi.UseShellExecute = true;
         Process.Start(psi);
