@@ -2,7 +2,7 @@
 # Runs the built starter as a user would, one block a case; needs a display (xvfb-run -a).
 set -u
 root=$(cd "$(dirname "$0")/.." && pwd)
-pass=0 fail=0
+pass=0 fail=0 nl=$'\n'
 check() { if eval "$2"; then pass=$((pass + 1)); else fail=$((fail + 1)); echo "FAIL: $1"; fi; }
 
 # A case folder $d: the EXE and the stand-in page in app/, TMPDIR in tmp/, and an xdg-open that only logs to $d/opened.
@@ -33,7 +33,7 @@ check "no file: 3D-Viewer.html opened without offline page" '[ $rc = 0 ] && [ "$
 setup; model="$d/Anlage \"Ä\" 1.step"; head -c 3500000 /dev/urandom > "$model"; start "$model"
 page=$(opened); html=$(cat "$page" 2>/dev/null); js=$(grep -o 'autoload-[^"]*\.js' <<< "$html")
 check "file: viewer copy in the temp folder opened" '[ $rc = 0 ] && [[ $page == "$d/tmp/"*/viewer-*.html ]]'
-check "file: autoload script right before </head>" '[[ $html == *"<script src=\"$js\"></script>"$'"'\n'"'"</head>"* ]]'
+check "file: autoload script right before </head>" '[[ $html == *"<script src=\"$js\"></script>$nl</head>"* ]]'
 check "file: autoload holds name and bytes" 'node -e "
     global.window = global; eval(require(\"fs\").readFileSync(process.argv[1], \"utf8\"));
     const a = window.__AUTOLOAD, bytes = Buffer.from(atob(a.data), \"latin1\");
@@ -42,7 +42,7 @@ check "file: autoload holds name and bytes" 'node -e "
 
 # 3. An occt folder beside the EXE: its URL is set before the autoload script.
 setup; mkdir "$d/app/occt"; echo x > "$d/model.step"; start "$d/model.step"; page=$(opened)
-check "occt: __OCCT_BASE before autoload" '[[ $(cat "$page") == *"<script>window.__OCCT_BASE=\"file://$d/app/occt/\";</script>"$'"'\n'"'"<script src=\"autoload-"* ]]'
+check "occt: __OCCT_BASE before autoload" '[[ $(cat "$page") == *"<script>window.__OCCT_BASE=\"file://$d/app/occt/\";</script>$nl<script src=\"autoload-"* ]]'
 
 # 4. Clean-up: files in the starter's temp folder older than a day go, newer ones stay.
 folder=$(dirname "$page"); touch -d "2 days ago" "$folder/old.js"; touch "$folder/new.js"; start "$d/model.step"
