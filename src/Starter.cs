@@ -137,7 +137,7 @@ static class Starter {
 
     static void Open(string path) {
         ProcessStartInfo psi = new ProcessStartInfo(path);
-        // Mono's shell start refuses files without the run bit (mono issue 17204), so Unix hands the page to xdg-open.
+        // Mono's shell start tries to run the page itself and fails ("Access denied"), so Unix hands it to xdg-open.
         if (Environment.OSVersion.Platform == PlatformID.Unix) psi = new ProcessStartInfo("xdg-open", "\"" + path + "\"");
         // The shell opens the .html file with the default browser.
         psi.UseShellExecute = true;
